@@ -1,0 +1,11 @@
+/*
+ * Adds no members to the base kid outfit stand.
+ */
+using RimWorld;
+
+namespace OutfitStandsPlusForked.Things
+{
+    public class MechanizedKidOutfitStand : Building_KidOutfitStand
+    {
+    }
+}

@@ -1,0 +1,11 @@
+/*
+ * Adds no members to the base outfit stand.
+ */
+using RimWorld;
+
+namespace OutfitStandsPlusForked.Things
+{
+    public class MechanizedOutfitStand : Building_OutfitStand
+    {
+    }
+}
