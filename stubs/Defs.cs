@@ -110,7 +110,19 @@ namespace Verse
 
         private Graphic graphic;
 
-        public Graphic Graphic => graphic ??= new Graphic(ContentFinder<Texture2D>.Get(texPath));
+        public Graphic Graphic
+        {
+            get
+            {
+                if (graphic == null)
+                {
+                    graphic = (Graphic)Activator.CreateInstance(graphicClass ?? typeof(Graphic_Single));
+                    graphic.texture = ContentFinder<Texture2D>.Get(texPath);
+                }
+
+                return graphic;
+            }
+        }
     }
 
     public class CompProperties
@@ -205,16 +217,14 @@ namespace Verse
     public class PawnCapacityDef : Def
     {
     }
-}
 
-namespace Verse.AI
-{
     public class JobDef : Def
     {
         public Type driverClass;
         public string reportString;
     }
 }
+
 
 namespace RimWorld
 {

@@ -128,8 +128,16 @@ namespace Verse
 
         internal static string ToText(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        internal static object FromText(string text, Type type) =>
-            type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
+        internal static object FromText(string text, Type type)
+        {
+            if (type == typeof(IntVec3))
+            {
+                int[] n = text.Trim('(', ')').Split(',').Select(int.Parse).ToArray();
+                return new IntVec3(n[0], n[1], n[2]);
+            }
+
+            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
+        }
 
         internal static object Referenced(string id) => loaded.TryGetValue(id, out ILoadReferenceable obj) ? obj : null;
     }
