@@ -199,6 +199,18 @@ namespace Verse
             }
         }
 
+        /// <summary>Starts with the one mod whose folder holds the running program, found upward by its About/About.xml.</summary>
+        public static void LoadAllPlayData(string settingsFolder)
+        {
+            DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "About", "About.xml")))
+            {
+                dir = dir.Parent ?? throw new DirectoryNotFoundException("No mod folder above " + AppContext.BaseDirectory);
+            }
+
+            LoadAllPlayData(settingsFolder, dir.FullName);
+        }
+
         private static Assembly LoadAssembly(string path)
         {
             AssemblyName name = AssemblyName.GetAssemblyName(path);

@@ -18,8 +18,10 @@ namespace RimWorld
 
     public class ThingFilter : IExposable
     {
+#pragma warning disable CS0649 // Set from XML.
         private List<ThingDef> thingDefs;
         private List<ThingCategoryDef> categories;
+#pragma warning restore CS0649
         private HashSet<ThingDef> allowedDefs;
 
         /// <summary>The defs named in XML, and those in the named categories, start allowed.</summary>

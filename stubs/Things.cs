@@ -337,12 +337,15 @@ namespace Verse
 
     public static class GenSpawn
     {
-        /// <summary>Spawns the thing and rebuilds its map section, which prints it once.</summary>
+        /// <summary>Spawns the thing and rebuilds its map section, which prints it once; pawns are not printed.</summary>
         public static Thing Spawn(Thing thing, IntVec3 cell, Map map, bool respawningAfterLoad = false)
         {
             thing.Position = cell;
             thing.SpawnSetup(map, respawningAfterLoad);
-            thing.Print(new SectionLayer());
+            if (thing.def.graphicData != null)
+            {
+                thing.Print(new SectionLayer());
+            }
             return thing;
         }
     }

@@ -183,6 +183,23 @@ namespace OutfitStandsPlusForked.ThingComps
             }
         }
 
+        public override IEnumerable<Gizmo> CompGetGizmosExtra()
+        {
+            yield return new Command_Action
+            {
+                icon = TexButton.Rename,
+                defaultLabel = "OutfitStandsPlusForked_RenameStand_Label".Translate(),
+                action = OpenRenameDialog
+            };
+            yield return new Command_Action
+            {
+                icon = ContentFinder<Texture2D>.Get("UI/Commands/SwapOutfits"),
+                defaultLabel = "OutfitStandsPlusForked_ApparelPolicySync_Label".Translate(),
+                defaultDesc = "OutfitStandsPlusForked_ApparelPolicySync_Desc".Translate(),
+                action = ShowPolicyMenu
+            };
+        }
+
         private void ShowPolicyMenu()
         {
             List<FloatMenuOption> options = new List<FloatMenuOption>();

@@ -48,7 +48,7 @@ namespace OutfitStandsPlusForked.Utility
                 // The test uses the planned outfit, which already holds stand pieces accepted
                 // earlier in this loop; e.g. once a stand hat is planned onto the pawn, a second
                 // stand hat that can't be worn with it is skipped here.
-                if (!CanPawnWearApparel(pawn, apparel, plannedPawnApparel.Where(ap => !pawnToStand.Contains(ap))))
+                if (!CanPawnWearApparel(pawn, apparel, plannedPawnApparel.Where(ap => standToPawn.Contains(ap))))
                 {
                     LogSkip(pawn, stand, apparel, "stand apparel is not wearable with locked/current apparel");
                     continue;
