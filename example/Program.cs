@@ -9,7 +9,7 @@ using RimWorld;
 using UnityEngine;
 using Verse;
 
-LoadedModManager.LoadAllPlayData(Path.Combine(Path.GetTempPath(), "OutfitStandsPlusForkedExample"));
+LoadedModManager.LoadAllPlayData(Path.Combine(Path.GetTempPath(), "OutfitStandsPlusForkedExample"), LoadedModManager.RunningProgramModFolder());
 Current.Game = new Game();
 Map map = Find.CurrentMap;
 Thing Make(string defName, string stuff = null) =>

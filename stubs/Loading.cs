@@ -199,8 +199,8 @@ namespace Verse
             }
         }
 
-        /// <summary>Starts with the one mod whose folder holds the running program, found upward by its About/About.xml.</summary>
-        public static void LoadAllPlayData(string settingsFolder)
+        /// <summary>The mod folder that holds the running program, found upward by its About/About.xml.</summary>
+        public static string RunningProgramModFolder()
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "About", "About.xml")))
@@ -208,7 +208,7 @@ namespace Verse
                 dir = dir.Parent ?? throw new DirectoryNotFoundException("No mod folder above " + AppContext.BaseDirectory);
             }
 
-            LoadAllPlayData(settingsFolder, dir.FullName);
+            return dir.FullName;
         }
 
         private static Assembly LoadAssembly(string path)

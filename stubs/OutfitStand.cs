@@ -213,4 +213,22 @@ namespace RimWorld
             }
         }
     }
+
+    /// <summary>The game's wear job: walk to the piece, wait its EquipDelay, put it on.</summary>
+    public class JobDriver_Wear : JobDriver
+    {
+        private Apparel Apparel => (Apparel)job.targetA.Thing;
+
+        public override bool TryMakePreToilReservations(bool errorOnFailed) => pawn.Reserve(job.targetA, job, 1, -1, null, errorOnFailed);
+
+        protected override IEnumerable<Toil> MakeNewToils()
+        {
+            yield return Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.OnCell).FailOnDespawnedNullOrForbidden(TargetIndex.A);
+            Toil wait = ToilMaker.MakeToil("MakeNewToils");
+            wait.defaultCompleteMode = ToilCompleteMode.Delay;
+            wait.defaultDuration = (int)(Apparel.GetStatValue(StatDefOf.EquipDelay) * 60f);
+            wait.AddFinishAction(() => pawn.apparel.Wear(Apparel));
+            yield return wait;
+        }
+    }
 }
