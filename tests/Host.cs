@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using OutfitStandsPlusForked;
 using RimWorld;
 using Verse;
@@ -108,6 +109,10 @@ public abstract class Host : IDisposable
             Find.TickManager.DoSingleTick();
         }
     }
+
+    /// <summary>The wait the game's use-stand driver set for the pawn's current job.</summary>
+    protected static object Duration(Pawn pawn) =>
+        typeof(JobDriver_UseOutfitStand).GetField("duration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pawn.jobs.curDriver);
 
     protected static void Frame() => Find.WindowStack.WindowStackOnGUI();
 

@@ -1,7 +1,6 @@
 // One test a job of ../shared/JOBS.md, each run from its start as a player or the game runs it.
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using OutfitStandsPlusForked.Commands;
 using OutfitStandsPlusForked.DefOfs;
@@ -151,7 +150,7 @@ public class JobTests : Host
         Building_OutfitStand stand = Stand(owner: ada, held: new[] { "Apparel_Duster", "Apparel_CowboyHat", "Gun_Revolver" });
         ada.jobs.TryTakeOrderedJob(JobMaker.MakeJob(JobDefOf.UseOutfitStand, stand));
         // Duster 3 s, hat 1 s and parka 3 s make 420 ticks; powered, 25% of that.
-        Assert.Equal(105, typeof(JobDriver_UseOutfitStand).GetField("duration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ada.jobs.curDriver));
+        Assert.Equal(105, Duration(ada));
         TickUntilIdle(ada);
 
         Assert.Equal(new[] { "Apparel_CowboyHat", "Apparel_Duster", "Apparel_Pants" }, Worn(ada));

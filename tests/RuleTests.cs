@@ -22,9 +22,6 @@ public class RuleTests : Host
         TickUntilIdle(pawn);
     }
 
-    private static object Duration(Pawn pawn) =>
-        typeof(JobDriver_UseOutfitStand).GetField("duration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pawn.jobs.curDriver);
-
     [Fact]
     public void SettingsWindow_RestoreButtonPutsBackAllSixDefaults()
     {
