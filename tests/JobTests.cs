@@ -103,6 +103,18 @@ public class JobTests : Host
         Widgets.Click("Clear");
         Frame();
         Assert.DoesNotContain("Name:", stand.GetInspectString());
+
+        // With a pawn assigned, OK on the untouched field keeps the custom name.
+        var standComp = stand.GetComp<OutfitStandsPlusForkedStandComp>();
+        standComp.SetCustomName("Armory");
+        Pawn ada = Colonist("Ada");
+        stand.GetComp<CompAssignableToPawn>().TryAssignPawn(ada);
+        Gizmo<Command_Action>(stand, "Rename stand").ProcessInput(new Event());
+        Frame();
+        Widgets.Click("OK");
+        Frame();
+        stand.GetComp<CompAssignableToPawn>().TryUnassignPawn(ada);
+        Assert.Equal("Armory", standComp.DisplayName);
     }
 
     [Fact]
@@ -172,7 +184,8 @@ public class JobTests : Host
             Find.TickManager.DoSingleTick();
         }
 
-        Assert.Equal(60, ticks);
+        // Duster 3 s, hat 1 s and parka 3 s make 420 ticks; powered, 25% of that.
+        Assert.Equal(105, ticks);
         Assert.Equal(new[] { "Apparel_Parka" }, Worn(ada));
         Assert.Equal(new[] { "Apparel_CowboyHat", "Apparel_Duster", "Gun_Revolver" }, Held(stand));
         Assert.Null(ada.equipment.Primary);

@@ -73,6 +73,22 @@ public class RuleTests : Host
     }
 
     [Fact]
+    public void Swap_RemovedPieceThatNeitherStandNorPawnTakesIsDropped()
+    {
+        // The hat becomes a two-layer leg piece: it clashes with the locked pants and the duster,
+        // not with the parka, so it stays on the stand and the stand then refuses the duster.
+        ApparelProperties legPiece = Def("Apparel_CowboyHat").apparel;
+        (legPiece.layers, legPiece.bodyPartGroups) = (new List<string> { "OnSkin", "Shell" }, new List<string> { "Legs" });
+        Pawn ada = Colonist("Ada", DevelopmentalStage.Adult, "Apparel_Duster");
+        ada.apparel.Wear(Make<Apparel>("Apparel_Pants"), locked: true);
+        Building_OutfitStand stand = Stand(owner: ada, held: new[] { "Apparel_Parka", "Apparel_CowboyHat" });
+        RunJob(ada, JobDefOf.UseOutfitStand, stand);
+        Assert.Equal(new[] { "Apparel_Pants", "Apparel_Parka" }, Worn(ada));
+        Assert.Equal(new[] { "Apparel_CowboyHat" }, Held(stand));
+        Assert.Contains(Find.CurrentMap.things, t => t.def.defName == "Apparel_Duster" && t.Spawned);
+    }
+
+    [Fact]
     public void Swap_PawnIncapableOfViolenceLeavesWeaponsWhereTheyAre()
     {
         Pawn ada = Colonist("Ada");

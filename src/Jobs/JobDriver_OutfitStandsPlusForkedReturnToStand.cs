@@ -95,6 +95,7 @@ namespace OutfitStandsPlusForked.Jobs
                         standApparelToTransferToPawn.Add(a);
                         originalStandItems.Remove(a);
                         originalPawnWornApparelList.Add(a);
+                        duration += (int)(a.GetStatValue(StatDefOf.EquipDelay) * 60.0);
                     }
                 }
             }

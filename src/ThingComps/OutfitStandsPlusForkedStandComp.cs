@@ -69,6 +69,8 @@ namespace OutfitStandsPlusForked.ThingComps
 
         public bool HasCustomName => !customName.NullOrEmpty();
 
+        public string CustomName => customName;
+
         public bool HasAssignedPawnName => AssignedPawn != null;
 
         public IReadOnlyList<int> SyncedApparelPolicyIds => syncedApparelPolicyIds;
@@ -259,9 +261,9 @@ namespace OutfitStandsPlusForked.ThingComps
         public Dialog_OutfitStandsPlusForkedRenameStand(OutfitStandsPlusForkedStandComp comp)
         {
             this.comp = comp;
-            // Starts empty unless a custom name exists; with a pawn assigned, DisplayName gives
-            // the pawn-based name, so that is what the field starts with.
-            nameBuffer = comp.HasCustomName ? comp.DisplayName : string.Empty;
+            // Starts with the custom name, or empty without one, even while a pawn-based name is
+            // shown.
+            nameBuffer = comp.HasCustomName ? comp.CustomName : string.Empty;
             doCloseX = true;
             closeOnAccept = true;
             closeOnCancel = true;

@@ -45,9 +45,9 @@ namespace OutfitStandsPlusForked.Utility
 
             foreach (var apparel in itemsToTransfer)
             {
-                // The test uses the planned outfit, which already holds stand pieces accepted
-                // earlier in this loop; e.g. once a stand hat is planned onto the pawn, a second
-                // stand hat that can't be worn with it is skipped here.
+                // The test uses the stand pieces already planned onto the pawn in this loop, while
+                // worn clashes are handled below; e.g. once a stand hat is planned onto the pawn, a
+                // second stand hat that can't be worn with it is skipped here.
                 if (!CanPawnWearApparel(pawn, apparel, plannedPawnApparel.Where(ap => standToPawn.Contains(ap))))
                 {
                     LogSkip(pawn, stand, apparel, "stand apparel is not wearable with locked/current apparel");
@@ -256,13 +256,17 @@ namespace OutfitStandsPlusForked.Utility
             foreach (var apparel in apparelFromPawn)
             {
                 // A piece the stand rejects is worn again when it still fits the pawn's current
-                // outfit.
+                // outfit, and dropped by the pawn otherwise.
                 if (!stand.StoreSettings.AllowedToAccept(apparel) || !stand.AddApparel(apparel))
                 {
                     LogSkip(pawn, stand, apparel, "stand rejected pawn apparel; returning to pawn");
                     if (CanPawnWearApparel(pawn, apparel, pawn.apparel.WornApparel))
                     {
                         pawn.apparel.Wear(apparel, dropReplacedApparel: false, locked: false);
+                    }
+                    else
+                    {
+                        GenDrop.TryDropSpawn(apparel, pawn.PositionHeld, pawn.Map, ThingPlaceMode.Near, out _);
                     }
                 }
             }
