@@ -5,7 +5,6 @@
  * category, while research defs are deleted from the def database outright. A third flag only
  * turns off the interaction cell on all four stand defs.
  */
-using System;
 using System.Reflection;
 using RimWorld;
 using Verse;
@@ -69,12 +68,9 @@ namespace OutfitStandsPlusForked
         {
             // DefDatabase's Remove is non-public, so it is looked up and called by reflection,
             // with the def passed as the only argument to that static method.
-            Type type = typeof(DefDatabase<ResearchProjectDef>);
-            MethodInfo method = type.GetMethod(
-                "Remove",
-                BindingFlags.NonPublic | BindingFlags.Static);
-            object[] parameters = new object[] { def };
-            method.Invoke(null, parameters);
+            typeof(DefDatabase<ResearchProjectDef>)
+                .GetMethod("Remove", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { def });
         }
 
         private static void RemoveInteractionSpot(ThingDef def)

@@ -88,7 +88,7 @@ public class OutfitStandsPlusForkedUseCommand : Command
         {
             Messages.Message("IsIncapped".Translate(Pawn.LabelShort, Pawn), MessageTypeDefOf.RejectInput, false);
         }
-        else if (ReservationUtility.CanReserveAndReach(Pawn, OutfitStand, PathEndMode.InteractionCell, Danger.Deadly))
+        else if (Pawn.CanReserveAndReach(OutfitStand, PathEndMode.InteractionCell, Danger.Deadly))
         {
             // Syncs the stand's apparel filter before the job starts, as the group command does.
             OutfitStand.GetComp<OutfitStandsPlusForkedStandComp>()?.SyncApparelPolicyFilter();

@@ -96,7 +96,7 @@ public class OutfitStandsPlusForkedUseGroupCommand : Command
     {
         // Reachability targets the interaction cell and accepts paths up to deadly danger.
         if (pawn is null || stand is null || pawn.Downed ||
-            ReservationUtility.CanReserveAndReach(pawn, stand, PathEndMode.InteractionCell, Danger.Deadly) == false)
+            pawn.CanReserveAndReach(stand, PathEndMode.InteractionCell, Danger.Deadly) == false)
         {
             return false;
         }

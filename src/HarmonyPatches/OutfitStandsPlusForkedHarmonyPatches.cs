@@ -72,7 +72,7 @@ namespace OutfitStandsPlusForked.HarmonyPatches
                     // on this stand.
                     yield return FloatMenuUtility.DecoratePrioritizedTask(new FloatMenuOption(label: labelText, action: delegate
                     {
-                        Job job = JobMaker.MakeJob(OutfitStandsPlusForkedJobDefOf.OutfitStandsPlus_JobReturnToStand, (LocalTargetInfo)__instance);
+                        Job job = JobMaker.MakeJob(OutfitStandsPlusForkedJobDefOf.OutfitStandsPlus_JobReturnToStand, __instance);
                         // A player-forced ordered job replaces the pawn's current work instead of
                         // waiting in a queue.
                         job.playerForced = true;

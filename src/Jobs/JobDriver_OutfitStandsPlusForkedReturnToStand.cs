@@ -103,8 +103,7 @@ namespace OutfitStandsPlusForked.Jobs
             // has that comp.
             if (OutfitStand.GetComp<OutfitStandsPlusForkedMainComp>() is OutfitStandsPlusForkedMainComp mainComp)
             {
-                int num2 = mainComp.ApplyEquipSpeedFactor(duration);
-                duration = num2;
+                duration = mainComp.ApplyEquipSpeedFactor(duration);
             }
         }
 

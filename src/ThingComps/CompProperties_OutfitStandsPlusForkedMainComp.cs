@@ -44,7 +44,7 @@ namespace OutfitStandsPlusForked.ThingComps
                     .GetSettings<OutfitStandsPlusForkedModSettings>();
                 // Stands that are unpowered or have no power comp use the unpowered setting; e.g.
                 // a setting of 50 becomes 0.5.
-                return (decimal)(comp != null && comp.PowerOn ? settings.EquipSpeedFactorPowered : settings.EquipSpeedFactorUnpowered) *
+                return (comp != null && comp.PowerOn ? settings.EquipSpeedFactorPowered : settings.EquipSpeedFactorUnpowered) *
                        0.01M;
             }
         }
@@ -52,7 +52,7 @@ namespace OutfitStandsPlusForked.ThingComps
         public int ApplyEquipSpeedFactor(int duration)
         {
             // The cast truncates toward zero: 125 ticks at 0.5 gives 62.
-            return (int)((decimal)duration * EquipSpeedFactor);
+            return (int)(duration * EquipSpeedFactor);
         }
 
         private bool _allowAddingItems = true;
@@ -66,7 +66,7 @@ namespace OutfitStandsPlusForked.ThingComps
 
         public override IEnumerable<Gizmo> CompGetGizmosExtra()
         {
-            Command_Toggle command_Toggle = new Command_Toggle
+            yield return new Command_Toggle
             {
                 icon = TexCommand.ForbidOff,
                 isActive = () => AllowAddingItems,
@@ -77,7 +77,6 @@ namespace OutfitStandsPlusForked.ThingComps
                     AllowAddingItems = !AllowAddingItems;
                 }
             };
-            yield return command_Toggle;
         }
     }
 }

@@ -215,13 +215,12 @@ namespace OutfitStandsPlusForked.ThingComps
             {
                 foreach (ApparelPolicy policy in policies)
                 {
-                    // Each option's delegate captures its own copy, so it toggles the policy it
-                    // was made for.
-                    ApparelPolicy localPolicy = policy;
+                    // Each option's delegate captures its own loop variable, so it toggles the
+                    // policy it was made for.
                     string prefix = IsPolicySelected(policy) ? "[x] " : "[ ] ";
                     options.Add(new FloatMenuOption(prefix + policy.label, delegate
                     {
-                        TogglePolicy(localPolicy);
+                        TogglePolicy(policy);
                     }));
                 }
             }
