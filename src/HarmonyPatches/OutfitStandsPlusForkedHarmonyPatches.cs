@@ -35,13 +35,13 @@ namespace OutfitStandsPlusForked.HarmonyPatches
                 // Shows the first assigned pawn's label, or the translated "Nobody" when the comp
                 // is missing or empty.
                 Pawn pawn = (compAssignableToPawn != null && compAssignableToPawn.AssignedPawns.Any()) ? compAssignableToPawn.AssignedPawns.First() : null;
-                string value = pawn?.Label ?? "Nobody".Translate().ToString();
-                OutfitStandsPlusForkedStandComp customComp = __instance.GetComp<OutfitStandsPlusForkedStandComp>();
-                if (customComp != null && (customComp.HasCustomName || customComp.HasAssignedPawnName))
+                string ownerLabel = pawn?.Label ?? "Nobody".Translate().ToString();
+                OutfitStandsPlusForkedStandComp standComp = __instance.GetComp<OutfitStandsPlusForkedStandComp>();
+                if (standComp != null && (standComp.HasCustomName || standComp.HasAssignedPawnName))
                 {
-                    stringBuilder.AppendLine("OutfitStandsPlusForked_StandName".Translate() + ": " + customComp.DisplayName);
+                    stringBuilder.AppendLine("OutfitStandsPlusForked_StandName".Translate() + ": " + standComp.DisplayName);
                 }
-                stringBuilder.AppendLine("Owner".Translate() + ": " + value);
+                stringBuilder.AppendLine("Owner".Translate() + ": " + ownerLabel);
             }
 
             // Removes the newline left by the last AppendLine, since the inspect pane adds its own
@@ -51,22 +51,22 @@ namespace OutfitStandsPlusForked.HarmonyPatches
     }
 
     [HarmonyPatch(typeof(Building_OutfitStand), "GetFloatMenuOptions")]
-    public class OutfitStandCompFloatMenuOptionsPatch
+    public class OutfitStandFloatMenuOptionsPatch
     {
         private static IEnumerable<FloatMenuOption> Postfix(IEnumerable<FloatMenuOption> values, Building_OutfitStand __instance, Pawn selPawn)
         {
             // Counts passed-through options so the extra entry is inserted once, after the first;
             // if vanilla yields no options, none is added.
-            int pos = 0;
-            foreach (FloatMenuOption o in values)
+            int optionIndex = 0;
+            foreach (FloatMenuOption option in values)
             {
-                yield return o;
+                yield return option;
 
-                if (pos == 0)
+                if (optionIndex == 0)
                 {
-                    OutfitStandsPlusForkedStandComp customComp = __instance.GetComp<OutfitStandsPlusForkedStandComp>();
-                    string labelText = (customComp != null && (customComp.HasCustomName || customComp.HasAssignedPawnName))
-                        ? "OutfitStandsPlusForked_ReturnToNamedStandLabel".Translate(customComp.DisplayName).CapitalizeFirst()
+                    OutfitStandsPlusForkedStandComp standComp = __instance.GetComp<OutfitStandsPlusForkedStandComp>();
+                    string labelText = (standComp != null && (standComp.HasCustomName || standComp.HasAssignedPawnName))
+                        ? "OutfitStandsPlusForked_ReturnToNamedStandLabel".Translate(standComp.DisplayName).CapitalizeFirst()
                         : "OutfitStandsPlusForked_ReturnToStandLabel".Translate().CapitalizeFirst();
                     // DecoratePrioritizedTask marks the option as a prioritized order for selPawn
                     // on this stand.
@@ -80,7 +80,7 @@ namespace OutfitStandsPlusForked.HarmonyPatches
                     }), selPawn, __instance);
                 }
 
-                pos++;
+                optionIndex++;
             }
         }
     }

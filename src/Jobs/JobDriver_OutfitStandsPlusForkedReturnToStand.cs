@@ -47,14 +47,14 @@ namespace OutfitStandsPlusForked.Jobs
             base.Notify_Starting();
             standApparelToTransferToPawn = new HashSet<Apparel>();
             wornApparelToTransferToStand = new HashSet<Apparel>();
-            // One list per side is iterated, while the "original" copies are edited to model what
+            // One list per side is iterated, while the "planned" copies are edited to model what
             // the pawn and stand will hold after the swap.
-            List<Apparel> pawnWornApparelList = new List<Apparel>(pawn.apparel.WornApparel);
-            List<Apparel> originalPawnWornApparelList = new List<Apparel>(pawn.apparel.WornApparel);
+            List<Apparel> wornApparel = new List<Apparel>(pawn.apparel.WornApparel);
+            List<Apparel> plannedPawnApparel = new List<Apparel>(pawn.apparel.WornApparel);
             List<Thing> heldItems = new List<Thing>(OutfitStand.HeldItems);
-            List<Thing> originalStandItems = new List<Thing>(OutfitStand.HeldItems);
+            List<Thing> plannedStandItems = new List<Thing>(OutfitStand.HeldItems);
             duration = 0;
-            foreach (Apparel item in pawnWornApparelList)
+            foreach (Apparel item in wornApparel)
             {
                 // A worn item moves only if the stand's storage settings accept it and it isn't
                 // locked; EquipDelay in seconds times 60 gives ticks, so 1.5 adds 90, truncated
@@ -62,8 +62,8 @@ namespace OutfitStandsPlusForked.Jobs
                 if (OutfitStand.StoreSettings.AllowedToAccept(item) && !pawn.apparel.IsLocked(item))
                 {
                     wornApparelToTransferToStand.Add(item);
-                    originalPawnWornApparelList.Remove(item);
-                    originalStandItems.Add(item);
+                    plannedPawnApparel.Remove(item);
+                    plannedStandItems.Add(item);
                     duration += (int)(item.GetStatValue(StatDefOf.EquipDelay) * 60.0);
                 }
             }
@@ -72,30 +72,30 @@ namespace OutfitStandsPlusForked.Jobs
             // duster fails CanWearTogether, so the held one goes to the pawn.
             foreach (Thing item in heldItems)
             {
-                if (item is Apparel a)
+                if (item is Apparel apparel)
                 {
-                    bool flag = true;
-                    if (OutfitStand.StoreSettings.AllowedToAccept(a))
+                    bool canStayOnStand = true;
+                    if (OutfitStand.StoreSettings.AllowedToAccept(apparel))
                     {
-                        foreach (Thing item2 in originalStandItems)
+                        foreach (Thing otherItem in plannedStandItems)
                         {
-                            if (item2 is Apparel b && a != b && !ApparelUtility.CanWearTogether(a.def, b.def, pawn.RaceProps.body))
+                            if (otherItem is Apparel otherApparel && apparel != otherApparel && !ApparelUtility.CanWearTogether(apparel.def, otherApparel.def, pawn.RaceProps.body))
                             {
-                                flag = false;
+                                canStayOnStand = false;
                                 break;
                             }
                         }
                     }
                     else
                     {
-                        flag = false;
+                        canStayOnStand = false;
                     }
-                    if (!flag)
+                    if (!canStayOnStand)
                     {
-                        standApparelToTransferToPawn.Add(a);
-                        originalStandItems.Remove(a);
-                        originalPawnWornApparelList.Add(a);
-                        duration += (int)(a.GetStatValue(StatDefOf.EquipDelay) * 60.0);
+                        standApparelToTransferToPawn.Add(apparel);
+                        plannedStandItems.Remove(apparel);
+                        plannedPawnApparel.Add(apparel);
+                        duration += (int)(apparel.GetStatValue(StatDefOf.EquipDelay) * 60.0);
                     }
                 }
             }
